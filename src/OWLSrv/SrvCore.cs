@@ -1,4 +1,3 @@
-using MQTTnet.Server;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Belvofen;
@@ -1754,7 +1753,10 @@ namespace Vallator.QUANOMEX.OWLSrv
 				{
 					string sAPIKey = Crypto.DecryptingString(sAPIKeyEncoded);
 					string encodedMessage = HttpUtility.UrlEncode(Encoding.UTF8.GetBytes(sMessage));
-					string url = "https://platform.clickatell.com/messages/http/send?apiKey=" + sAPIKey + "&to=" + sTo + "&content=" + encodedMessage;
+					GetVariable("SMSClickatellURL", out string sURL);
+					if (sURL.Length == 0)
+						sURL = "https://platform.clickatell.com/messages/http/send";
+					string url = sURL + "?apiKey=" + sAPIKey + "&to=" + sTo + "&content=" + encodedMessage;
 
 					if (JObject.Parse(_httpClient.GetAsync(url).Result.Content.ReadAsStringAsync().Result).TryGetValue("errorDescription", out JToken errorDescription))
 					{

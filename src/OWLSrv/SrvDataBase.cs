@@ -146,7 +146,7 @@ namespace Vallator.QUANOMEX.OWLSrv
 
         private string GetMonthDataBaseName(int nYear, int nMonth)
         {
-            int nIdxOf = _sDBData.IndexOf(".");
+            int nIdxOf = _sDBData.LastIndexOf(".");
             return String.Format("{0}_{1}{2:00}.{3}"
                         , _sDBData.Substring(0, nIdxOf)
                         , nYear

@@ -617,7 +617,7 @@ namespace Vallator.QUANOMEX.OWLSrv
                     if (!_dicScanning.TryGetValue(System.SystemId, out bool bScan))
                         break;
                 }
-                System.Threading.Thread.Sleep(10);
+                Thread.Sleep(10);
             }
             return true;
         }
@@ -1197,7 +1197,7 @@ namespace Vallator.QUANOMEX.OWLSrv
                 {
                     Console.WriteLine("Panel " + pan.PanelNumber + " " + ev.ToString());
                     // Only generate events.
-                    if (ev == QUANOMEXSystemConn.EventConnectionType.ConnectionRecovered)
+                    if (ev == QUANOMEXSystemConn.EventConnectionType.Connected)
                         GenerateEvent(pan.PanelId, 0, 0, "SrvPanel_CommStartDesc", "SrvPanel_CommStartDetails", EventType.Event);
                     else if (ev == QUANOMEXSystemConn.EventConnectionType.ConnetionLost)
                         GenerateEvent(pan.PanelId, 0, 0, "SrvPanel_CommFailDesc", "SrvPanel_CommFailDetails", EventType.Warning);

@@ -1,5 +1,5 @@
 using Newtonsoft.Json;
-using Belvofen.CALM;
+using static Belvofen.CALM;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -63,12 +63,14 @@ namespace Vallator.QUANOMEX.OWLSrv.WCF
             binding.MaxBufferPoolSize = int.MaxValue;
             binding.MaxReceivedMessageSize = int.MaxValue;
 
-            binding.ReliableSession.Enabled = false;
+            if (binding.ReliableSession != null)
+                binding.ReliableSession.Enabled = false;
 
             binding.ReceiveTimeout = new TimeSpan(0, 10, 0);
             binding.SendTimeout = new TimeSpan(0, 10, 0);
 
-            binding.ReliableSession.InactivityTimeout = TimeSpan.MaxValue;
+            if (binding.ReliableSession != null)
+                binding.ReliableSession.InactivityTimeout = TimeSpan.MaxValue;
 
             return binding;
         }
@@ -181,9 +183,9 @@ namespace Vallator.QUANOMEX.OWLSrv.WCF
                 startInfo.Verb = "runas";
                 startInfo.UseShellExecute = true;
                 if (bRestart)
-                    startInfo.Arguments = "/C net stop owlsrv & sc start owlsrv";
+                    startInfo.Arguments = "/C net stop FireMonitorSrv & sc start FireMonitorSrv";
                 else
-                    startInfo.Arguments = "/C net stop owlsrv";
+                    startInfo.Arguments = "/C net stop FireMonitorSrv";
                 p.StartInfo = startInfo;
                 Process.Start(startInfo);
             }
@@ -886,7 +888,7 @@ namespace Vallator.QUANOMEX.OWLSrv.WCF
                 LicenceStatus statusNew = _srvCore._calm.Status;
                 if (status != statusNew)
                 {
-                    bResult = statusNew >= LicenceStatus.NotLicensedExperimentalName;
+                    bResult = statusNew >= LicenceStatus.NotLicensedExperimentalPeriod;
                     if (bResult)
                         break;
                     
@@ -965,7 +967,7 @@ namespace Vallator.QUANOMEX.OWLSrv.WCF
 
             status = _srvCore._calm.Status;
             licence = _srvCore._calm.Licence;
-            if ((status == LicenceStatus.NotLicensedExperimentalPeriod && licence.Limits == null) || licence.Limits.Length == 0)
+            if (status == LicenceStatus.NotLicensedExperimentalPeriod && (licence.Limits == null || licence.Limits.Length == 0))
             {
                 licence.Limits = "FB=1";
             }

@@ -6,11 +6,6 @@ using System.ServiceModel;
 using Newtonsoft.Json;
 using Vallator.QUANOMEX;
 using Vallator.QUANOMEX.OWLSrv;
-using Vallator.QUANOMEX.OWLSrv.Device;
-using Vallator.QUANOMEX.Srv;
-using static Vallator.QUANOMEX.Srv.QUANOMEXLog;
-using static Vallator.QUANOMEX.StringUtil;
-using static Vallator.Win32.IO;
 
 
 //***************************************************
