@@ -1,8 +1,9 @@
 // Stand-in for the Windows service control manager behind WMI's Win32_Service (part of the
 // System.Management stand-in). Each service is a file "<Name>.service" (Key=Value lines) in one
 // folder: $FIREMONITOR_SERVICES_DIR, else <temp>/services. A service runs under mono-service with
-// the lock file "<Name>.lock" in that folder; it is Running while the pid in the lock file is that
-// mono-service process, else Stopped. Methods answer the Win32_Service ReturnValue codes.
+// the lock file "<Name>.lock" in that folder; while the pid in the lock file is that mono-service
+// process the service is Start Pending until OnStart has returned, then Running; else Stopped.
+// Methods answer the Win32_Service ReturnValue codes.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -64,7 +65,8 @@ namespace System.Management
                 if (nEqual > 0)
                     properties[sLine.Substring(0, nEqual)] = sLine.Substring(nEqual + 1);
             }
-            int nPid = RunningPid(sName);
+            bool bStarted;
+            int nPid = ServicePid(sName, out bStarted);
             // A service deleted while running goes once it has stopped.
             if (nPid == 0 && properties.ContainsKey("DeletePending"))
             {
@@ -73,7 +75,8 @@ namespace System.Management
             }
             properties["ProcessId"] = (uint)nPid;
             properties["Started"] = nPid != 0;
-            properties["State"] = nPid != 0 ? "Running" : "Stopped";
+            properties["AcceptStop"] = bStarted;
+            properties["State"] = nPid == 0 ? "Stopped" : bStarted ? "Running" : "Start Pending";
             return properties;
         }
 
@@ -109,9 +112,10 @@ namespace System.Management
         /// </summary>
         internal static uint Delete(string sName)
         {
+            bool bStarted;
             if (Read(sName).ContainsKey("DeletePending"))
                 return 16;
-            if (RunningPid(sName) != 0)
+            if (ServicePid(sName, out bStarted) != 0)
                 File.AppendAllText(InstanceFile(sName), "DeletePending=True\n");
             else
                 File.Delete(InstanceFile(sName));
@@ -130,8 +134,11 @@ namespace System.Management
                 return 16;
             if ((string)properties["StartMode"] == "Disabled")
                 return 14;
-            if (RunningPid(sName) != 0)
+            string sLock = LockFile(sName);
+            if (FindProcess(sLock) != 0)
                 return 10;
+            // A lock file left by a killed service process would make mono-service refuse to start.
+            File.Delete(sLock);
 
             string sPathName = ((string)properties["PathName"]).Replace('\\', '/').Trim();
             string sExe, sArgs;
@@ -152,7 +159,6 @@ namespace System.Management
             if (!File.Exists(sExe))
                 return 9;
 
-            string sLock = LockFile(sName);
             ProcessStartInfo startInfo = new ProcessStartInfo("setsid", "mono-service \"-l:" + sLock + "\" \"-d:" + Path.GetDirectoryName(sExe) + "\" \"" + sExe + "\" " + sArgs);
             startInfo.UseShellExecute = false;
             startInfo.EnvironmentVariables["MONO_IOMAP"] = "all";
@@ -162,9 +168,10 @@ namespace System.Management
                     return 8;
             }
 
+            bool bStarted;
             for (int i = 0; i < 300; i++)
             {
-                if (RunningPid(sName) != 0)
+                if (ServicePid(sName, out bStarted) != 0)
                     return 0;
                 if (FindProcess(sLock) == 0)
                     return 8;
@@ -178,8 +185,9 @@ namespace System.Management
         /// </summary>
         internal static uint StopService(string sName)
         {
-            int nPid = RunningPid(sName);
-            if (nPid == 0)
+            bool bStarted;
+            int nPid = ServicePid(sName, out bStarted);
+            if (!bStarted)
                 return 5;
             if (kill(nPid, SIGTERM) != 0)
                 return 2;
@@ -193,20 +201,30 @@ namespace System.Management
             return 7;
         }
 
-        private static int RunningPid(string sName)
+        /// <summary>
+        /// The mono-service process holding the service's lock file (0 when none), and whether it
+        /// has finished OnStart: mono-service handles SIGTERM only from then on (SigCgt).
+        /// </summary>
+        private static int ServicePid(string sName, out bool bStarted)
         {
             string sLock = LockFile(sName);
             int nPid;
+            bStarted = false;
             try
             {
-                if (!int.TryParse(File.ReadAllText(sLock).Trim(), out nPid))
+                if (!int.TryParse(File.ReadAllText(sLock).Trim(), out nPid) || !IsServiceProcess(nPid, sLock))
                     return 0;
+                foreach (string sLine in File.ReadAllLines("/proc/" + nPid + "/status"))
+                {
+                    if (sLine.StartsWith("SigCgt:"))
+                        bStarted = (Convert.ToUInt64(sLine.Substring(7).Trim(), 16) & (1UL << (SIGTERM - 1))) != 0;
+                }
             }
             catch (IOException)
             {
                 return 0;
             }
-            return IsServiceProcess(nPid, sLock) ? nPid : 0;
+            return nPid;
         }
 
         /// <summary>
