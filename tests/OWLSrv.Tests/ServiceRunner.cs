@@ -17,7 +17,7 @@ namespace Vallator.QUANOMEX.OWLSrv.Tests
     /// </summary>
     public class ServiceRunner : IDisposable
     {
-        public static readonly string BuildDir = Path.GetDirectoryName(typeof(SrvCore).Assembly.Location);
+        public static readonly string BuildDir = Path.GetDirectoryName(new Uri(typeof(SrvCore).Assembly.CodeBase).LocalPath);
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "owlsrv_" + Guid.NewGuid().ToString("N"));
         public readonly int Port = FreePort();
         public string Exe => Path.Combine(Dir, "FireMonitorSrv.exe");
@@ -181,8 +181,9 @@ namespace Vallator.QUANOMEX.OWLSrv.Tests
 
         public void Dispose()
         {
-            try { ((IClientChannel)Srv).Close(); } catch { ((IClientChannel)Srv).Abort(); }
-            try { _factory.Close(); } catch { _factory.Abort(); }
+            // Abort: under Mono a graceful Close of the session waits out its whole close timeout.
+            ((IClientChannel)Srv).Abort();
+            _factory.Abort();
         }
     }
 }
