@@ -1067,7 +1067,7 @@ namespace Vallator.QUANOMEX.OWLSrv
 				}
 				else
 				{
-					if (evt.Type >= _evtCBPending.Type)
+					if (evt.Type <= _evtCBPending.Type)
 					{
 						_evtCBPending = evt;
 					}

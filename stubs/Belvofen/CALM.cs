@@ -13,7 +13,8 @@ namespace Belvofen
     public class CALM
     {
         /// <summary>
-        /// Every value below NotLicensedExperimentalPeriod is locked; from it on the program is usable.
+        /// Every value below NotLicensedExperimentalPeriod is locked; from it on the program is usable
+        /// (SrvPanel reads the status as a number: below 90 is not ready).
         /// </summary>
         [Serializable]
         [DataContract]
@@ -36,9 +37,9 @@ namespace Belvofen
             [EnumMember]
             LockedInvalidAppVersion = 7,
             [EnumMember]
-            NotLicensedExperimentalPeriod = 8,
+            NotLicensedExperimentalPeriod = 90,
             [EnumMember]
-            FullLicensed = 9
+            FullLicensed = 100
         }
 
         [Serializable]

@@ -644,6 +644,7 @@ namespace Vallator.QUANOMEX.OWLSrv.WCF
                     Zone zone;
                     _srvCore.QueryZone(nRefZone, out zone);
 
+                    _srvCore._srvPanel.GetDevicesStatus(0, nRefZone, ref list);
                     _srvCore.QueryDevice("RefZone=" + nRefZone, out arrDev);
                 }
                 else
