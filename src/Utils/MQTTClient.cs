@@ -575,16 +575,12 @@ namespace Vallator.QUANOMEX.Utils
                         }
                         return true;
                     }
-                    // Handles a name that ends at the '/' before "+/#" in the filter. For example,
-                    // "a" matches "a/+/#".
-                    if (nFilterPos > 0 && nFilterPos + 2 == nFilterLen && nNamePos == nNameLen && sTopicFilter[nFilterPos - 1] == '+' && sTopicFilter[nFilterPos] == '/' && sTopicFilter[nFilterPos + 1] == '#')
-                    {
-                        return true;
-                    }
                     return false;
                 }
             }
-            return false;
+            // Handles a name that ends at the '/' before "+/#" in the filter. For example,
+            // "a/b" matches "a/+/#".
+            return nFilterPos > 0 && nFilterPos + 2 == nFilterLen && nNamePos == nNameLen && sTopicFilter[nFilterPos - 1] == '+' && sTopicFilter[nFilterPos] == '/' && sTopicFilter[nFilterPos + 1] == '#';
         }
     }
 }

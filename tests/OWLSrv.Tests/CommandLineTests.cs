@@ -55,12 +55,8 @@ namespace Vallator.QUANOMEX.OWLSrv.Tests
 
         private int CountEvents(string sDescription)
         {
-            // A fresh thread: after a WCF call Mono leaves a completed ambient TransactionScope on
-            // the calling thread, which SQLiteConnection.Open trips over.
             int nCount = 0;
-            System.Threading.Thread t = new System.Threading.Thread(() => nCount = CountEventsInDataBase(sDescription));
-            t.Start();
-            t.Join();
+            ServiceRunner.OnOwnThread(() => nCount = CountEventsInDataBase(sDescription));
             return nCount;
         }
 

@@ -62,11 +62,10 @@ namespace Vallator.QUANOMEX.OWLSrv.Tests
         /// <summary>Direct form: mono-service in the foreground, stopped by SIGTERM.</summary>
         public void Start()
         {
-            _process = Process.Start(StartInfo("mono-service", "--no-daemon -l:" + LockFile + " -d:" + Dir + " " + Exe + " SCM_SERVICE", Dir));
-            _process.OutputDataReceived += (s, e) => { };
-            _process.ErrorDataReceived += (s, e) => { };
-            _process.BeginOutputReadLine();
-            _process.BeginErrorReadLine();
+            ProcessStartInfo psi = StartInfo("mono-service", "--no-daemon -l:" + LockFile + " -d:" + Dir + " " + Exe + " SCM_SERVICE", Dir);
+            psi.RedirectStandardOutput = false;
+            psi.RedirectStandardError = false;
+            _process = Process.Start(psi);
             WaitForService();
         }
 
@@ -118,6 +117,23 @@ namespace Vallator.QUANOMEX.OWLSrv.Tests
         internal Client Connect()
         {
             return new Client(Port);
+        }
+
+        /// <summary>
+        /// Runs the action on a thread of its own. Under Mono a WCF call leaves a completed ambient
+        /// TransactionScope on the calling (pool) thread, which SQLiteConnection.Open trips over.
+        /// </summary>
+        public static void OnOwnThread(Action action)
+        {
+            Exception exception = null;
+            Thread thread = new Thread(() =>
+            {
+                try { action(); } catch (Exception ex) { exception = ex; }
+            });
+            thread.Start();
+            thread.Join();
+            if (exception != null)
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(exception).Throw();
         }
 
         /// <summary>Waits until the condition holds, or fails after the timeout.</summary>
