@@ -326,6 +326,17 @@ namespace Vallator.QUANOMEX.OWLSrv
         {
             try
             {
+                // Close the open month databases first: a file deleted while open stays read-only for its connection.
+                lock (_dicDBData)
+                {
+                    foreach (DBMonth dbMonth in _dicDBData.Values)
+                    {
+                        DBDataCommitTransaction(dbMonth);
+                        dbMonth.SqlDB.Close();
+                    }
+                    _dicDBData.Clear();
+                }
+
                 string sDBName = Path.GetFileName(_sDBData);
                 int nIdx = sDBName.IndexOf(".");
                 string sDBDelete = String.Format("{0}_*.{1}"

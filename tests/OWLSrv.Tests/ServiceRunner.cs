@@ -171,6 +171,7 @@ namespace Vallator.QUANOMEX.OWLSrv.Tests
             binding.Security.Mode = SecurityMode.None;
             binding.MaxReceivedMessageSize = int.MaxValue;
             binding.MaxBufferSize = int.MaxValue;
+            binding.ReaderQuotas = System.Xml.XmlDictionaryReaderQuotas.Max;
             binding.SendTimeout = TimeSpan.FromSeconds(60);
             _factory = new DuplexChannelFactory<ISrvWCF>(new InstanceContext(this), binding, new EndpointAddress("net.tcp://localhost:" + nPort + "/OWLService"));
             Srv = _factory.CreateChannel();

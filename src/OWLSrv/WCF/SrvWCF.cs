@@ -62,6 +62,7 @@ namespace Vallator.QUANOMEX.OWLSrv.WCF
             binding.MaxBufferSize = int.MaxValue;
             binding.MaxBufferPoolSize = int.MaxValue;
             binding.MaxReceivedMessageSize = int.MaxValue;
+            binding.ReaderQuotas = System.Xml.XmlDictionaryReaderQuotas.Max;
 
             if (binding.ReliableSession != null)
                 binding.ReliableSession.Enabled = false;
