@@ -173,8 +173,18 @@ namespace Vallator.QUANOMEX.OWLSrv.Tests
             binding.MaxBufferSize = int.MaxValue;
             binding.ReaderQuotas = System.Xml.XmlDictionaryReaderQuotas.Max;
             binding.SendTimeout = TimeSpan.FromSeconds(60);
-            _factory = new DuplexChannelFactory<ISrvWCF>(new InstanceContext(this), binding, new EndpointAddress("net.tcp://localhost:" + nPort + "/OWLService"));
-            Srv = _factory.CreateChannel();
+            // Under Mono an opening session now and then waits forever for the service's preamble
+            // answer; such a try is dropped and made again.
+            for (int nTry = 1; ; nTry++)
+            {
+                _factory = new DuplexChannelFactory<ISrvWCF>(new InstanceContext(this), binding, new EndpointAddress("net.tcp://localhost:" + nPort + "/OWLService"));
+                Srv = _factory.CreateChannel();
+                if (System.Threading.Tasks.Task.Run(() => ((IClientChannel)Srv).Open()).Wait(TimeSpan.FromSeconds(15)))
+                    return;
+                Dispose();
+                if (nTry == 4)
+                    throw new TimeoutException("Opening a session with the service");
+            }
         }
 
         public void WCBNewEvent(Event evt)
