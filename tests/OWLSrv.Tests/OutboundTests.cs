@@ -288,28 +288,54 @@ namespace Vallator.QUANOMEX.OWLSrv.Tests
     }
 
     /// <summary>
+    /// The panel stand-in (stubs/PanelSim) on a free port with the given devices file; Send hands
+    /// it one command and expects "ok" as its answer.
+    /// </summary>
+    internal class PanelStandIn : IDisposable
+    {
+        public readonly int Port = ServiceRunner.FreePort();
+        private readonly string _sFile = Path.GetTempFileName();
+        private readonly Proc _sim;
+
+        public PanelStandIn(string sDevices)
+        {
+            File.WriteAllText(_sFile, sDevices);
+            _sim = new Proc("mono", Path.Combine(ServiceRunner.BuildDir, "PanelSim.exe") + " " + Port + " " + _sFile);
+            ServiceRunner.WaitUntil(() => _sim.Lines.Contains("listening " + Port), 60, "panel stand-in");
+        }
+
+        public void Send(string sCommand)
+        {
+            lock (_sim)
+            {
+                int nLines = _sim.Lines.Count;
+                _sim.Send(sCommand);
+                ServiceRunner.WaitUntil(() => _sim.Lines.Count > nLines, 30, sCommand);
+                Assert.Equal("ok", _sim.Lines[nLines]);
+            }
+        }
+
+        public void Dispose()
+        {
+            _sim.Dispose();
+            File.Delete(_sFile);
+        }
+    }
+
+    /// <summary>
     /// The panel stand-in with one Gekko system (number 1, panel 1) and its configuration in the
     /// service: zone 3, devices at loop 1 addresses 5 and 6 in zone 3 and 7 in no zone.
     /// </summary>
     internal class PanelRig : IDisposable
     {
-        private readonly int _nPort = ServiceRunner.FreePort();
-        private readonly string _sFile = Path.GetTempFileName();
-        private readonly Proc _sim;
+        private readonly PanelStandIn _sim = new PanelStandIn("panel 1 49\n1 0 5 5 25 3 Kitchen\n1 0 6 5 25 3 Hall\n1 0 7 6 25 0 Store\n");
         private QUANOMEXSystem _sys;
         public long PanelId;
         public long[] DeviceIds = new long[3];
 
-        public PanelRig()
-        {
-            File.WriteAllText(_sFile, "panel 1 49\n1 0 5 5 25 3 Kitchen\n1 0 6 5 25 3 Hall\n1 0 7 6 25 0 Store\n");
-            _sim = new Proc("mono", Path.Combine(ServiceRunner.BuildDir, "PanelSim.exe") + " " + _nPort + " " + _sFile);
-            ServiceRunner.WaitUntil(() => _sim.Lines.Contains("listening " + _nPort), 60, "panel stand-in");
-        }
-
         public void Configure(ISrvWCF srv)
         {
-            _sys = new QUANOMEXSystem { SystemNumber = 1, CommType = SystemComType.TCP, IPAddress = "127.0.0.1", Port = _nPort, SerialCommsParam = "", Description = "Sys A" };
+            _sys = new QUANOMEXSystem { SystemNumber = 1, CommType = SystemComType.TCP, IPAddress = "127.0.0.1", Port = _sim.Port, SerialCommsParam = "", Description = "Sys A" };
             srv.WInsertSystem(_sys, out _sys.Id, new User());
             srv.WInsertPanel(new Panel { RefSystem = _sys.Id, PanelNumber = 1, PanType = PanelType.Gekko, Description = "Panel A" }, out PanelId, new User());
             srv.WInsertZone(new Zone { RefSystem = _sys.Id, ZoneNumber = 3, Description = "Zone 3" }, out long nZoneId, new User());
@@ -327,15 +353,12 @@ namespace Vallator.QUANOMEX.OWLSrv.Tests
 
         public void Send(string sCommand)
         {
-            int nLines = _sim.Lines.Count;
             _sim.Send(sCommand);
-            ServiceRunner.WaitUntil(() => _sim.Lines.Skip(nLines).Contains("ok"), 30, sCommand);
         }
 
         public void Dispose()
         {
             _sim.Dispose();
-            File.Delete(_sFile);
         }
     }
 }

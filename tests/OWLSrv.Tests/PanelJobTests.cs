@@ -21,8 +21,7 @@ namespace Vallator.QUANOMEX.OWLSrv.Tests
         public sealed class Fixture : IDisposable
         {
             internal readonly ServiceRunner Runner = new ServiceRunner();
-            internal readonly int SimPort = ServiceRunner.FreePort();
-            internal Process Sim;
+            internal PanelStandIn Sim;
             internal Client Client;
             internal QUANOMEXSystem Sys;
             internal Panel Panel;
@@ -33,17 +32,13 @@ namespace Vallator.QUANOMEX.OWLSrv.Tests
             {
                 try
                 {
-                    File.WriteAllText(Path.Combine(Runner.Dir, "devices.txt"), "1 0 5 5 25 3 Hall\n1 1 7 7 10 4 Exit\n");
-                    Sim = Process.Start(ServiceRunner.StartInfo("mono", Path.Combine(ServiceRunner.BuildDir, "PanelSim.exe") + " " + SimPort + " devices.txt", Runner.Dir));
-                    Sim.ErrorDataReceived += (s, e) => { };
-                    Sim.BeginErrorReadLine();
-                    Assert.Equal("listening " + SimPort, Sim.StandardOutput.ReadLine());
+                    Sim = new PanelStandIn("1 0 5 5 25 3 Hall\n1 1 7 7 10 4 Exit\n");
                     Runner.Start();
                     // Panels are loaded on the licence start; a system added earlier would race it.
                     ServiceRunner.WaitUntil(() => File.Exists(Path.Combine(Runner.Dir, "debug.log")) && Runner.ReadLog().Contains("SrvPanel.WorkThread: - started."), 60, "panel service start");
                     Client = Runner.Connect();
                     Client.Srv.WSubscribeCallBacks(Guid.NewGuid().ToString());
-                    Sys = AddSystem(Client.Srv, 1, SimPort, 0, 0);
+                    Sys = AddSystem(Client.Srv, 1, Sim.Port, 0, 0);
                     Panel = AddPanel(Client.Srv, Sys.Id, PanelStatus.Normal);
                     Zone3 = AddZone(3);
                     Zone4 = AddZone(4);
@@ -73,26 +68,11 @@ namespace Vallator.QUANOMEX.OWLSrv.Tests
                 return dev;
             }
 
-            /// <summary>Sends one command to the stand-in and expects its "ok".</summary>
-            internal void Send(string sCommand)
-            {
-                lock (Sim)
-                {
-                    Sim.StandardInput.WriteLine(sCommand);
-                    Assert.Equal("ok", Sim.StandardOutput.ReadLine());
-                }
-            }
-
             public void Dispose()
             {
                 Runner.Stop();
                 try { Client?.Dispose(); } catch { }
-                if (Sim != null && !Sim.HasExited)
-                {
-                    try { Sim.StandardInput.WriteLine("quit"); } catch { }
-                    if (!Sim.WaitForExit(10000))
-                        Sim.Kill();
-                }
+                Sim?.Dispose();
                 Runner.Dispose();
             }
         }
@@ -195,7 +175,7 @@ namespace Vallator.QUANOMEX.OWLSrv.Tests
             int nDevFire = Count(sDevFire), nZoneFire = Count(sZoneFire), nPanelFire = Count(sPanelFire), nReset = Count(sReset), nPanelNormal = Count(sPanelNormal);
             DateTime dtStart = DateTime.Now.AddSeconds(-1);
 
-            F.Send("fire 1 0 5");
+            F.Sim.Send("fire 1 0 5");
             Wait(() => Count(sDevFire) > nDevFire && Count(sZoneFire) > nZoneFire && Count(sPanelFire) > nPanelFire, "fire events stored");
             Wait(() => { lock (F.Client.NewEvents) return F.Client.NewEvents.Any(e => e.Type == EventType.Alarm && e.Description == "SrvPanel_Fire" && e.DateTime >= dtStart); }, "fire event pushed");
             WaitEqual("Fire,Fire,Fire,Fire,Normal,Fire,Fire,5:Fire,Fire,Fire,Fire", States);
@@ -247,7 +227,7 @@ namespace Vallator.QUANOMEX.OWLSrv.Tests
             Srv.WPanelLedDisplayStatusEnabled(F.Panel.Id, true);
             try
             {
-                F.Send("lcd 1 1 Smoke in hall");
+                F.Sim.Send("lcd 1 1 Smoke in hall");
                 Srv.WPanelCommand(F.Panel, PanelCmd.AuxRelayToggle, U, out bool bOK);
                 Assert.True(bOK);
                 WaitEqual("Normal|System 1 Normal|Smoke in hall|1|0|1", () =>
@@ -282,7 +262,7 @@ namespace Vallator.QUANOMEX.OWLSrv.Tests
 
             // A system number the stand-in does not serve, on the same link: its only panel is
             // disabled in software, so it is never polled, but a command to it goes on the wire.
-            QUANOMEXSystem sysUnknown = AddSystem(Srv, 9, F.SimPort, 0, 1);
+            QUANOMEXSystem sysUnknown = AddSystem(Srv, 9, F.Sim.Port, 0, 1);
             Panel panUnknown = AddPanel(Srv, sysUnknown.Id, PanelStatus.SoftDisabled);
             try
             {
@@ -360,13 +340,13 @@ namespace Vallator.QUANOMEX.OWLSrv.Tests
             try
             {
                 Wait(() => Infos().Count(d => d.Device.Id == F.Dev5.Id && d.AnalogValue == 25) >= 2, "analog values");
-                F.Send("av 1 0 5 160");
+                F.Sim.Send("av 1 0 5 160");
                 Wait(() => Infos().Any(d => d.Device.Id == F.Dev5.Id && d.AnalogValue == 160), "changed analog value");
             }
             finally
             {
                 Srv.WDeviceRealTimeInfo(F.Dev5, false, U, out bOff);
-                F.Send("av 1 0 5 25");
+                F.Sim.Send("av 1 0 5 25");
             }
             Assert.True(bOff);
             Thread.Sleep(500);
