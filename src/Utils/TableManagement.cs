@@ -8,8 +8,7 @@ namespace Vallator.QUANOMEX.Utils
 {
     public enum LoopPresentation
     {
-        STANDARD = 0,
-        PER_PANEL = 1
+        STANDARD = 0
     }
 
     public enum LoopsPerPanel
@@ -20,7 +19,6 @@ namespace Vallator.QUANOMEX.Utils
     [Flags]
     public enum MapIconLabelFlags
     {
-        NONE = 0,
         DESC = 1
     }
 

@@ -200,8 +200,8 @@ namespace Vallator.QUANOMEX.OWLSrv.Tests
                 Assert.Contains("\nSubject: Fire Monitor - Rule A 2 " + Resources.SrvGen_NewAlarms, _fx.MailsTo("a@example.com").Single());
                 ServiceRunner.WaitUntil(() => _fx.SmsTo("111").Count == 2, 30, "notification SMS");
                 string sPrefix = "Fire Monitor - Rule A  - " + Resources.SrvGen_Alarm.ToUpper() + " - " + Resources.SrvGen_System + ": Sys A, " + Resources.SrvGen_Panel + ": Panel A, ";
-                Assert.Contains(sPrefix + Resources.SrvGen_Zone + ": Zone 3, " + Resources.SrvGen_Device + ": 1:01:005 Kitchen, " + Resources.SrvPanel_DeviceFire, _fx.SmsTo("111"));
-                Assert.Contains(sPrefix + Resources.SrvPanel_PanelFire, _fx.SmsTo("111"));
+                Assert.Contains(sPrefix + Resources.SrvGen_Zone + ": Zone 3, " + Resources.SrvGen_Device + ": 1:01:005 Kitchen, " + Resources.ResourceManager.GetString("SrvPanel_DeviceFire", Resources.Culture), _fx.SmsTo("111"));
+                Assert.Contains(sPrefix + Resources.ResourceManager.GetString("SrvPanel_PanelFire", Resources.Culture), _fx.SmsTo("111"));
 
                 srv.WSetVariable("SMTPServerAddress", "", new User());
                 _fx.Panel.Send("fire 1 0 7");
@@ -278,7 +278,7 @@ namespace Vallator.QUANOMEX.OWLSrv.Tests
                 ServiceRunner.WaitUntil(() => Got("fm/Config", m => m.Contains("\"description\": \"Sys A\"") && m.Contains("\"description\": \"Kitchen\"")), 120, "Config message");
 
                 c.Srv.WInsertEvent(new Event { Type = EventType.Warning, DateTime = DateTime.Now, Description = "SrvCore_SMTPSendFailed", Details = "SrvCore_SMTPNoAddress" }, out long nId, new User());
-                ServiceRunner.WaitUntil(() => Got("fm/Log", m => m.Contains("\"message\": \"" + Resources.SrvCore_SMTPNoAddress + "\"") && m.Contains("\"eventType\": 2")), 120, "Log message");
+                ServiceRunner.WaitUntil(() => Got("fm/Log", m => m.Contains("\"message\": \"" + Resources.ResourceManager.GetString("SrvCore_SMTPNoAddress", Resources.Culture) + "\"") && m.Contains("\"eventType\": 2")), 120, "Log message");
 
                 _panel.Send("fire 1 0 5");
                 ServiceRunner.WaitUntil(() => Got("fm/Device/1/1/1/5/status", m => m == "3") && Got("fm/Zone/1/3/status", m => m == "3")
