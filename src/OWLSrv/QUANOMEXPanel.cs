@@ -113,12 +113,15 @@ namespace Vallator.QUANOMEX.OWLSrv
 
             // Iterates a copy of the keys because on .NET Framework storing a value through the
             // indexer invalidates a live enumerator of the dictionary.
-            foreach (long nDevId in new List<long>(_dicelDataById.Keys))
+            lock (_dicelDataById)
             {
-                // DeviceData is a struct, so the changed copy has to be stored back.
-                QUANOMEXPanel.DeviceData dd = _dicelDataById[nDevId];
-                dd.DevStatus = QUANOMEXSystemMan.DeviceStatus.Normal;
-                _dicelDataById[nDevId] = dd;
+                foreach (long nDevId in new List<long>(_dicelDataById.Keys))
+                {
+                    // DeviceData is a struct, so the changed copy has to be stored back.
+                    QUANOMEXPanel.DeviceData dd = _dicelDataById[nDevId];
+                    dd.DevStatus = QUANOMEXSystemMan.DeviceStatus.Normal;
+                    _dicelDataById[nDevId] = dd;
+                }
             }
 
             // Flag assignments stamp LastChange with the reset time.
@@ -244,13 +247,10 @@ namespace Vallator.QUANOMEX.OWLSrv
                 {
                     return false;
                 }                
-            }
 
-            dd.DevStatus = devStatus;
-            dd.LastStatusChange = DateTime.Now;
+                dd.DevStatus = devStatus;
+                dd.LastStatusChange = DateTime.Now;
 
-            lock (_dicelDataById)
-            {
                 _dicelDataById[nId] = dd;
             }
 
@@ -270,13 +270,10 @@ namespace Vallator.QUANOMEX.OWLSrv
                 {
                     return false;
                 }
-            }
 
-            dd.LastAV = nVal;
-            dd.LastAVRead = DateTime.Now;
+                dd.LastAV = nVal;
+                dd.LastAVRead = DateTime.Now;
 
-            lock (_dicelDataById)
-            {
                 _dicelDataById[nId] = dd;
             }
 
@@ -296,12 +293,9 @@ namespace Vallator.QUANOMEX.OWLSrv
                 {
                     return false;
                 }
-            }
 
-            dd.DevType = devType;
+                dd.DevType = devType;
 
-            lock (_dicelDataById)
-            {
                 _dicelDataById[nId] = dd;
             }
 
@@ -320,12 +314,9 @@ namespace Vallator.QUANOMEX.OWLSrv
                 {
                     return false;
                 }
-            }
 
-            dd.DevTypeDetected = devType;
+                dd.DevTypeDetected = devType;
 
-            lock (_dicelDataById)
-            {
                 _dicelDataById[nId] = dd;
             }
 
@@ -338,9 +329,12 @@ namespace Vallator.QUANOMEX.OWLSrv
         public bool GetDeviceStatus(long nId, out QUANOMEXPanel.DeviceData devData)
         {
             devData = new DeviceData();
-            if (!_dicelDataById.TryGetValue(nId, out devData))
+            lock (_dicelDataById)
             {
-                return false;
+                if (!_dicelDataById.TryGetValue(nId, out devData))
+                {
+                    return false;
+                }
             }
 
             return true;
@@ -357,7 +351,8 @@ namespace Vallator.QUANOMEX.OWLSrv
             lDeviceData.Clear();
 
             // Iterates a copy of the keys, so the loop enumerates the Ids as they were when it
-            // started.
+            // started. The lock keeps other threads from adding or removing devices meanwhile.
+            lock (_dicelDataById)
             foreach (long nDevId in new List<long>(_dicelDataById.Keys))
             {
                 if (!bUseFilters)

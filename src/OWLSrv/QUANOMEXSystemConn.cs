@@ -132,6 +132,7 @@ namespace Vallator.QUANOMEX.OWLSrv
                 _serialPort.DataBits = nDatabits;
                 _serialPort.Parity = parity;
                 _serialPort.StopBits = stopBits;
+                _serialPort.DataReceived += SerialPort_DataReceived;
 
                 Thread thread = new Thread(new ThreadStart(CommunicationsWorkThread));
                 thread.Start();
@@ -400,16 +401,14 @@ namespace Vallator.QUANOMEX.OWLSrv
             {
                 byte[] RecBuffer = new byte[10240];
 
-                using (Stream s = _serialPort.BaseStream)
+                // Reads only what has arrived; the port stays open for the next data.
+                int read;
+                while (_serialPort.BytesToRead > 0 && (read = _serialPort.Read(RecBuffer, 0, RecBuffer.Length)) != 0)
                 {
-                    int read;
-                    while ((read = s.Read(RecBuffer, 0, RecBuffer.Length)) != 0)
-                    {
-                        byte[] cbuf = new byte[read];
-                        Array.Copy(RecBuffer, 0, cbuf, 0, read);
+                    byte[] cbuf = new byte[read];
+                    Array.Copy(RecBuffer, 0, cbuf, 0, read);
 
-                        lock (_lReceivedData) _lReceivedData.Add(cbuf);
-                    }
+                    lock (_lReceivedData) _lReceivedData.Add(cbuf);
                 }
             }
             catch(Exception ex)

@@ -779,9 +779,8 @@ namespace Vallator.QUANOMEX.OWLSrv
 
             lock (this._lockConn)
             {
-                // As with the other device commands, address 127 and above switch to the alternate
-                // code.
-                byte nCommand = (byte)((nAddress < 127) ? 211 : 212);
+                // 211 sets the output and 212 clears it; the panel acknowledges with 19 or 20.
+                byte nCommand = (byte)(bSet ? 211 : 212);
 
                 byte[] baCmd = new byte[] { nCommand, (byte)this._nSystemNumber, (byte)nPhysicalLoop, (byte)nAddress, (byte)nRelay };
                 if (!SendCommand(baCmd, out baResponse, true, 1))
@@ -2105,6 +2104,7 @@ namespace Vallator.QUANOMEX.OWLSrv
                         {
                             bFirstPanelPoll = true;
                             this._bDataConnectionEstablished = false;
+                            this._dtLastConnectionLost = DateTime.Now;
                             if (this.OnEventConnection != null)
                             {
                                 this.OnEventConnection.Invoke(this, QUANOMEXSystemConn.EventConnectionType.ConnetionLost);
@@ -2283,14 +2283,13 @@ namespace Vallator.QUANOMEX.OWLSrv
 
             try
             {
-                foreach (var item in this._dicPanel)
+                foreach (QUANOMEXPanel panel in GetAllPanels())
                 {
                     if (!this._bThreadPollRun || !this._conn.IsConnected)
                     {
                         break;
                     }
 
-                    QUANOMEXPanel panel = item.Value;
                     List<QUANOMEXPanel.DeviceData> avDeviceData = panel.GetDevicesData();
 
                     // One device per loop, used to query the status of each loop

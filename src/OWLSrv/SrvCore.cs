@@ -530,7 +530,6 @@ namespace Vallator.QUANOMEX.OWLSrv
 			_bThreadNotificationsRunning = true;
 			TimeSpan ts;
             TimeSpan ts1;
-            List<long> listRemove = new List<long>();
 			Dictionary<long, List<Event>> dicRemove = new Dictionary<long, List<Event>>();
 			MQTTMessage mqttMsg = new MQTTMessage();
 			bool bMQTTMsgAvailable = false;
@@ -596,30 +595,22 @@ namespace Vallator.QUANOMEX.OWLSrv
 							dicRemove.Add(kp.Key, kp.Value);
 						}
 					}
+					// Due lists leave the dictionary before sending, so an alarm that arrives
+					// meanwhile starts a new list instead of changing the one being sent.
+					foreach (long nId in dicRemove.Keys)
+					{
+						_dicNotifications.Remove(nId);
+					}
 				}
 
 				// process for removal...
 				if (dicRemove.Count > 0)
 				{
-					listRemove.Clear();
 					foreach (KeyValuePair<long, List<Event>> kp in dicRemove)
 					{
 						SendNotification(kp.Key, kp.Value);
-						listRemove.Add(kp.Key);
 					}
 					dicRemove.Clear();
-				}
-
-				lock (_dicNotifications)
-				{
-					if (listRemove.Count > 0)
-					{
-						foreach (long nId in listRemove)
-						{
-							_dicNotifications.Remove(nId);
-						}
-						listRemove.Clear();
-					}
 				}
 			}
 			_bThreadNotificationsRunning = false;
@@ -1699,7 +1690,7 @@ namespace Vallator.QUANOMEX.OWLSrv
 				}
 
 				msg = new MailMessage();
-				msg.From = new MailAddress(smtp.User, smtp.FromName, System.Text.Encoding.UTF8);
+				msg.From = new MailAddress(string.IsNullOrEmpty(smtp.From) ? smtp.User : smtp.From, smtp.FromName, System.Text.Encoding.UTF8);
 				foreach (string sTo in to)
 				{
 					msg.To.Add(sTo);
@@ -2438,7 +2429,7 @@ namespace Vallator.QUANOMEX.OWLSrv
 			obj = new Device();
 			obj.Id = 0;
 
-			bool bRet = QueryDevice("RefPanel=" + nPanelId.ToString() + " AND DevicePanelAddress=" + nDevicePanelAddress.ToString(), out List<Device> list);
+			bool bRet = QueryDevice("RefPanel=" + nPanelId.ToString() + " AND Address=" + nDevicePanelAddress.ToString(), out List<Device> list);
 			if (list.Count > 0)
 			{
 				obj = list[0];
@@ -2664,7 +2655,7 @@ namespace Vallator.QUANOMEX.OWLSrv
 			obj = new MapLocal();
 			obj.Id = 0;
 
-			bool bRet = QueryMapLocal("IdMap=" + nId.ToString(), out List<MapLocal> list);
+			bool bRet = QueryMapLocal("Id=" + nId.ToString(), out List<MapLocal> list);
 			if (list.Count > 0)
 			{
 				obj = list[0];
@@ -3024,7 +3015,7 @@ namespace Vallator.QUANOMEX.OWLSrv
 			return nPanelNumber.ToString("0") + ":" + nDevLoop.ToString("00") + ":" + sd.Address.ToString("000");
 		}
 
-		private static bool IsPathInFolder(string sFolder, string sPath)
+		internal static bool IsPathInFolder(string sFolder, string sPath)
 		{
 			try
 			{
@@ -3196,7 +3187,7 @@ namespace Vallator.QUANOMEX.OWLSrv
 
 			string sMsg = "{\n";
 			sMsg += string.Format("\"dateTime\": \"{0}\",\n", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"));
-			sMsg += string.Format("\"message\": \"{0}\",\n", sLog);
+			sMsg += string.Format("\"message\": {0},\n", JsonConvert.ToString(sLog));
 			sMsg += string.Format("\"eventType\": {0}\n", (int)evt.Type);
 			sMsg += "}";
 
@@ -3240,7 +3231,7 @@ namespace Vallator.QUANOMEX.OWLSrv
 				}
 				sMsg += "{\n";
 				sMsg += string.Format("\"id\": {0},\n", ccSys.Id);
-				sMsg += string.Format("\"description\": \"{0}\",\n", ccSys.Description);
+				sMsg += string.Format("\"description\": {0},\n", JsonConvert.ToString(ccSys.Description));
 				sMsg += string.Format("\"ipAddress\": \"{0}\",\n", ccSys.IPAddress);
 				sMsg += string.Format("\"port\": {0},\n", ccSys.Port);
 				sMsg += string.Format("\"loopsPerPanel\": {0},\n", ccSys.LoopsPerPanel);
@@ -3261,7 +3252,7 @@ namespace Vallator.QUANOMEX.OWLSrv
 						}
 						sMsg += "{\n";
 						sMsg += string.Format("\"id\": {0},\n", ccZone.Id);
-						sMsg += string.Format("\"description\": \"{0}\",\n", ccZone.Description);
+						sMsg += string.Format("\"description\": {0},\n", JsonConvert.ToString(ccZone.Description));
 						sMsg += string.Format("\"zoneNumber\": {0}\n", ccZone.ZoneNumber);
 						sMsg += "}\n";
 					}
@@ -3293,7 +3284,7 @@ namespace Vallator.QUANOMEX.OWLSrv
 								}
 								sMsg += "{\n";
 								sMsg += string.Format("\"id\": {0},\n", ccPanel.Id);
-								sMsg += string.Format("\"description\": \"{0}\",\n", ccPanel.Description);
+								sMsg += string.Format("\"description\": {0},\n", JsonConvert.ToString(ccPanel.Description));
 								sMsg += string.Format("\"panelNumber\": {0},\n", ccPanel.PanelNumber);
 								sMsg += string.Format("\"panType\": {0},\n", (int)ccPanel.PanType);
 								sMsg += string.Format("\"devices\": [\n");
@@ -3321,7 +3312,7 @@ namespace Vallator.QUANOMEX.OWLSrv
 
 									sMsg += "{\n";
 									sMsg += string.Format("\"id\": {0},\n", device.Id);
-									sMsg += string.Format("\"description\": \"{0}\",\n", device.Description);
+									sMsg += string.Format("\"description\": {0},\n", JsonConvert.ToString(device.Description));
 									sMsg += string.Format("\"zoneNumber\": {0},\n", zoneNumber);
 									sMsg += string.Format("\"type\": {0},\n", (int)device.DevType);
 									sMsg += string.Format("\"loop\": {0},\n", device.Loop);
@@ -3391,7 +3382,7 @@ namespace Vallator.QUANOMEX.OWLSrv
 					}
 				}
 
-				if(!QueryZone("Id = Id ORDER BY Description", out List<Zone> listZone))
+				if(!QueryZone("RefSystem=" + ccSys.Id + " AND Id = Id ORDER BY Description", out List<Zone> listZone))
 				{
 					return;
 				}

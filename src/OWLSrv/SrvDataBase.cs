@@ -974,6 +974,9 @@ namespace Vallator.QUANOMEX.OWLSrv
 
 	        try
 	        {
+                // The worker thread commits under this lock too, so a month's connection runs one
+                // statement at a time and the dictionary lock always comes before a month's lock.
+                lock (_dicDBData)
 		        if (sql.ToLower().StartsWith("select") || sql.ToLower().StartsWith("pragma"))
 		        {   
                     DBMonth dbMonth = GetMonthDataBase(nYear, nMonth, false);
@@ -1069,6 +1072,9 @@ namespace Vallator.QUANOMEX.OWLSrv
 	        result = new DataTable();
 	        try
 	        {
+                // The worker thread commits under this lock too, so the shared connection runs one
+                // statement at a time.
+                lock (_lockCommitDBConfig)
 		        if (sql.ToLower().StartsWith("select") || sql.ToLower().StartsWith("pragma"))
 		        {   
 			        var adapter = new SQLiteDataAdapter(new SQLiteCommand(sql, db) { CommandType = CommandType.Text });

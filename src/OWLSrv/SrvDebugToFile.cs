@@ -105,7 +105,7 @@ namespace Vallator.QUANOMEX.OWLSrv
                         {
                             //Rotar los ficheros de log
                             string sname = Path.GetFileNameWithoutExtension(_debugFile);
-                            string sdir = Path.GetDirectoryName(_debugFile);
+                            string sdir = Path.GetDirectoryName(Path.GetFullPath(_debugFile));
                             string sext = Path.GetExtension(_debugFile);
 
                             // Matches only files renamed as name_*ext, so the live file itself is
@@ -164,7 +164,8 @@ namespace Vallator.QUANOMEX.OWLSrv
             // target compare equal.
             if (_mytraceListener != null) _mytraceListener.MyTrace -= new TraceListnerBase.ChangeHandlerMyTrace(OnTrace);
             _isRuning = false;
-            return CloseFile();
+            lock (_lockobj)
+                return CloseFile();
         }
 
         bool CloseFile()

@@ -67,9 +67,9 @@ namespace Vallator.QUANOMEX.OWLSrv
                 // Each scan thread checks its flag before every address and removes its own entry
                 // when it sees false. Setting every flag to false here is what lets the wait below
                 // finish.
-                foreach (var scan in _dicScanning)
+                foreach (long nSystemId in new List<long>(_dicScanning.Keys))
                 {
-                    _dicScanning[scan.Key] = false;
+                    _dicScanning[nSystemId] = false;
                 }
             }
             // This spins until every scan thread has removed its entry. It has no time limit, so
@@ -229,10 +229,10 @@ namespace Vallator.QUANOMEX.OWLSrv
 
         internal void UnloadSystem(QUANOMEXSystem system)
         {
-            // This lookup is done without the lock, so callers are expected not to load or unload
-            // concurrently with themselves.
-            if (!_dicSystem.TryGetValue(system.Id, out QUANOMEXSystemMan objQUANOMEXSystemMan))
-                return;
+            QUANOMEXSystemMan objQUANOMEXSystemMan;
+            lock (_dicSystem)
+                if (!_dicSystem.TryGetValue(system.Id, out objQUANOMEXSystemMan))
+                    return;
 
             // Check if scanning in a panel of this system.
             lock (_dicScanning)
@@ -241,6 +241,16 @@ namespace Vallator.QUANOMEX.OWLSrv
                 // next checks.
                 if (_dicScanning.TryGetValue(objQUANOMEXSystemMan.SystemId, out bool bScan))
                     _dicScanning[objQUANOMEXSystemMan.SystemId] = false;
+            }
+            // Wait for the scan thread to end before its manager is disposed.
+            while (true)
+            {
+                lock (_dicScanning)
+                {
+                    if (!_dicScanning.ContainsKey(objQUANOMEXSystemMan.SystemId))
+                        break;
+                }
+                Thread.Sleep(5);
             }
 
             // Release the System
@@ -256,7 +266,9 @@ namespace Vallator.QUANOMEX.OWLSrv
             Trace.TraceInformation("SrvPanel.UnloadSystem: {0} - {1}", system.SystemNumber, system.Description);
 
             // Clean-up unused connections
-            var activeConnections = _dicSystem.Values.Select(s => s.ConnectionInfo).ToList();
+            List<string> activeConnections;
+            lock (_dicSystem)
+                activeConnections = _dicSystem.Values.Select(s => s.ConnectionInfo).ToList();
             var connectionsToRemove = new List<string>();
             lock (_dicSystemConn)
             {
@@ -642,8 +654,8 @@ namespace Vallator.QUANOMEX.OWLSrv
             {
                 // The wait is split into 100 ms slices so a stop request is seen quickly. For
                 // example, PoolingDeviceAV = 2000 gives 20 slices, about 2 seconds between reads.
-                // Values under 100 give no slices, so reads follow one another directly.
-                for (int nWaitLoop = 0; nWaitLoop < (_srvCore._settings.PoolingDeviceAV / 100) && bRun; nWaitLoop++)
+                // Values under 100 give one slice, so the stop flag is still checked.
+                for (int nWaitLoop = 0; nWaitLoop < Math.Max(1, _srvCore._settings.PoolingDeviceAV / 100) && bRun; nWaitLoop++)
                 {
                     System.Threading.Thread.Sleep(100);
                     lock (_dicRealTimeInfo)
@@ -773,8 +785,9 @@ namespace Vallator.QUANOMEX.OWLSrv
                         }
                     }
 
-                    // No preview use or last instance disabled.
-                    objQUANOMEXSystemMan.PanelDisplayUpdate = bEnable;
+                    // No preview use, or last instance disabled on every panel of the system.
+                    if (bEnable || !objQUANOMEXSystemMan.GetAllPanels().Any(p => p.PanelId != nPanelId && _dicPanelDisplayUpdateCount.ContainsKey(p.PanelId)))
+                        objQUANOMEXSystemMan.PanelDisplayUpdate = bEnable;
                     if (bEnable)
                         _dicPanelDisplayUpdateCount[nPanelId] = 1;
                     else
@@ -888,9 +901,10 @@ namespace Vallator.QUANOMEX.OWLSrv
             if ((int)_srvCore._calm.Status < 90)
                 return true;
 
-            // This lookup is done without locking _dicSystem.
-            if (!_dicSystem.TryGetValue(zd.RefSystem, out QUANOMEXSystemMan objQUANOMEXSystemMan))
-                return false;
+            QUANOMEXSystemMan objQUANOMEXSystemMan;
+            lock (_dicSystem)
+                if (!_dicSystem.TryGetValue(zd.RefSystem, out objQUANOMEXSystemMan))
+                    return false;
 
             if (!objQUANOMEXSystemMan.IsConnected)
                 return true;

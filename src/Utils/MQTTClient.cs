@@ -173,8 +173,8 @@ namespace Vallator.QUANOMEX.Utils
         }
 
         /// <summary>
-        /// Blocks until the worker finishes its current pass. A broker call in progress can add up
-        /// to about 5 seconds.
+        /// Blocks until the worker finishes its current pass and closes the broker connection. A
+        /// broker call in progress can add up to about 5 seconds.
         /// </summary>
         public bool Stop()
         {
@@ -382,8 +382,7 @@ namespace Vallator.QUANOMEX.Utils
                         if (_bTopicsListUpdate)
                         {                        
                             // The flag is cleared before the broker calls. If a call throws, the
-                            // outer catch does not set it again, and the sync waits for the next
-                            // Add, Remove or reconnect.
+                            // outer catch sets it again, so the next pass retries the sync.
                             _bTopicsListUpdate = false;
                             List<string> listRemoveSubs = new List<string>();
                             // Starts with every granted topic as a candidate for removal, then
@@ -478,6 +477,7 @@ namespace Vallator.QUANOMEX.Utils
                     _sLastError = ex.InnerException != null && ex.InnerException.Message != null ? ex.InnerException.Message : ex.Message;
                     _dtLast = DateTime.Now;
                     
+                    _bTopicsListUpdate = true;
                     System.Diagnostics.Trace.TraceError("MQTT generic error [{0}:{1}]: {2}", _sIPAddress, _nPort, _sLastError);
                     if (sLastError != _sLastError)
                     {
@@ -486,6 +486,18 @@ namespace Vallator.QUANOMEX.Utils
 
                         sLastError = _sLastError;
                     }
+                }
+            }
+            // Closes the connection, so a stopped client receives nothing more.
+            if (_bConnected)
+            {
+                try
+                {
+                    Task.Run(() => this._mqttClient.DisconnectAsync(new MqttClientDisconnectOptions())).Wait();
+                }
+                catch (Exception ex)
+                {
+                    System.Diagnostics.Trace.TraceError("MQTT disconnect error [{0}:{1}]: {2}", _sIPAddress, _nPort, ex.Message);
                 }
             }
             _bThreadRunning = false;

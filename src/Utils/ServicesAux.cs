@@ -113,7 +113,7 @@ namespace Vallator.QUANOMEX.Utils
 
         /// <summary>
         /// Polls every 3 seconds until the service reaches the given state or _timeOut runs out. It
-        /// returns true on a timeout as well, and false only when the state cannot be read.
+        /// returns false on a timeout or when the state cannot be read.
         /// </summary>
         static bool WaitToStatus(WmiManagementService.CurrentState actionToWait, string serviceName)
         {
@@ -128,7 +128,7 @@ namespace Vallator.QUANOMEX.Utils
                 if (currentStatus == actionToWait)
                     break;
                 else if (_timeOut <= indexTimeout)
-                    break;
+                    return false;
 
                 Thread.Sleep(3000);
                 indexTimeout += 3000;
@@ -153,15 +153,13 @@ namespace Vallator.QUANOMEX.Utils
                     case WmiManagementService.CurrentState.Running:
                         // Stop is sent only from Running. Paused or pending states get the "not
                         // running" message.
-                        if (!ser.ServiceActionWMI(serviceName, WmiManagementService.ServiceAction.StopService))
+                        if (!ser.ServiceActionWMI(serviceName, WmiManagementService.ServiceAction.StopService) || !WaitToStatus(WmiManagementService.CurrentState.Stopped, serviceName))
                         {
                             System.Console.WriteLine("Unable to stop service in SCM.");
                             Trace.TraceInformation("ServicesAux.Main: Unable to stop service in SCM.");
                         }
                         else
                         {
-                            WaitToStatus(WmiManagementService.CurrentState.Stopped, serviceName);
-
                             System.Console.WriteLine("Service successfully stopped.");
                             Trace.TraceInformation("ServicesAux.Main: Service successfully stopped.");
                         }
@@ -188,7 +186,7 @@ namespace Vallator.QUANOMEX.Utils
                 switch (currentState)
                 {
                     case WmiManagementService.CurrentState.Stopped:
-                        if (!ser.ServiceActionWMI(serviceName, WmiManagementService.ServiceAction.StartService))
+                        if (!ser.ServiceActionWMI(serviceName, WmiManagementService.ServiceAction.StartService) || (bWait && !WaitToStatus(WmiManagementService.CurrentState.Running, serviceName)))
                         {
                             System.Console.WriteLine("Service failed to start.");
                             Trace.TraceInformation("ServicesAux.Main: Service failed to start.");
@@ -199,8 +197,6 @@ namespace Vallator.QUANOMEX.Utils
                             // accepted, without checking that the service reaches Running.
                             if (bWait)
                             {
-                                WaitToStatus(WmiManagementService.CurrentState.Running, serviceName);
-
                                 System.Console.WriteLine("Service successfully started.");
                                 Trace.TraceInformation("ServicesAux.Main: Service successfully started.");
                             }

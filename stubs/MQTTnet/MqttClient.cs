@@ -27,6 +27,7 @@ namespace MQTTnet.Client
         Task<MqttClientPublishResult> PublishAsync(MqttApplicationMessage applicationMessage, CancellationToken cancellationToken = default(CancellationToken));
         Task<MqttClientSubscribeResult> SubscribeAsync(MqttClientSubscribeOptions options, CancellationToken cancellationToken = default(CancellationToken));
         Task<MqttClientUnsubscribeResult> UnsubscribeAsync(MqttClientUnsubscribeOptions options, CancellationToken cancellationToken = default(CancellationToken));
+        Task DisconnectAsync(MqttClientDisconnectOptions options, CancellationToken cancellationToken = default(CancellationToken));
     }
 
     /// <summary>
@@ -52,6 +53,7 @@ namespace MQTTnet.Client
         private const byte UNSUBACK = 0xB0;
         private const byte PINGREQ = 0xC0;
         private const byte PINGRESP = 0xD0;
+        private const byte DISCONNECT = 0xE0;
 
         private const int STATE_DISCONNECTED = 0;
         private const int STATE_CONNECTING = 1;
@@ -211,6 +213,17 @@ namespace MQTTnet.Client
                     ctsTimeout.Dispose();
                 }
             }
+        }
+
+        /// <summary>
+        /// Sends DISCONNECT and closes the connection; DisconnectedAsync is raised as for any drop.
+        /// </summary>
+        public Task DisconnectAsync(MqttClientDisconnectOptions options, CancellationToken cancellationToken = default(CancellationToken))
+        {
+            Stream stream = GetConnectedStream();
+            Send(stream, DISCONNECT, new byte[0]);
+            Drop(stream, new MqttCommunicationException("The client disconnected."));
+            return Task.CompletedTask;
         }
 
         /// <summary>

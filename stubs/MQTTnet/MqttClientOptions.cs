@@ -138,6 +138,10 @@ namespace MQTTnet.Client
         }
     }
 
+    public sealed class MqttClientDisconnectOptions
+    {
+    }
+
     public sealed class MqttClientUnsubscribeOptions
     {
         internal readonly List<string> TopicFilters = new List<string>();

@@ -231,7 +231,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         private List<ManagementObject> _lObjects;
 
@@ -249,12 +249,17 @@ namespace System.Management
         {
             return _lObjects.GetEnumerator();
         }
+
+        /// <summary>The stand-in holds nothing to release.</summary>
+        public void Dispose()
+        {
+        }
     }
 
     /// <summary>
     /// "SELECT * FROM MSSerial_PortName" in root\WMI.
     /// </summary>
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         private ManagementScope _scope;
         private string _sQuery;
@@ -263,6 +268,11 @@ namespace System.Management
         {
             _scope = new ManagementScope(sScope);
             _sQuery = sQueryString;
+        }
+
+        /// <summary>The stand-in holds nothing to release.</summary>
+        public void Dispose()
+        {
         }
 
         public ManagementObjectCollection Get()

@@ -424,6 +424,12 @@ namespace Vallator.QUANOMEX.OWLSrv.Tests
                 Assert.False(File.Exists(sFile));
                 srv.WQueryMapLocal("MapImage='plan.png'", out maps);
                 Assert.Empty(maps);
+
+                // A file outside the service folder is not written.
+                string sOutside = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+                Assert.Equal(CommunicationResult.Ok, srv.WPutFileName(sOutside));
+                Assert.Equal(CommunicationResult.Error, srv.WPutFile(new MemoryStream(image)));
+                Assert.False(File.Exists(sOutside));
             }
         }
 

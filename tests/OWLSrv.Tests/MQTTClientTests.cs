@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using Vallator.QUANOMEX.Utils;
 using Xunit;
 
@@ -94,6 +96,49 @@ namespace Vallator.QUANOMEX.OWLSrv.Tests
             ServiceRunner.WaitUntil(() => Has(listGot, "fm/zone/1=normal@sub"), 30, "live message");
             lock (listGot)
                 Assert.Equal(new[] { "fm/panel/1=fire@sub", "fm/zone/1=normal@sub" }, listGot);
+
+            // Stop closes the connection: nothing published afterwards reaches the stopped client.
+            sub.Stop();
+            Assert.False(sub.IsConnected);
+            Publish(pub, "fm/zone/1", false, "stopped");
+            System.Threading.Thread.Sleep(1000);
+            lock (listGot)
+                Assert.Equal(2, listGot.Count);
+        }
+
+        [Fact]
+        public void SubscribeThatTimesOutIsRetriedOnTheSameConnection()
+        {
+            // A broker that accepts the connection and leaves the first SUBSCRIBE unanswered.
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            MQTTClient c = NewClient(((IPEndPoint)listener.LocalEndpoint).Port);
+            c.AddTopic("fm/#");
+            c.Start();
+            int nSubscribes = 0;
+            using (TcpClient tcp = listener.AcceptTcpClient())
+            {
+                NetworkStream ns = tcp.GetStream();
+                Stopwatch sw = Stopwatch.StartNew();
+                while (nSubscribes < 2 && sw.Elapsed.TotalSeconds < 30)
+                {
+                    int nType = ns.ReadByte(), nLen = 0, nShift = 0, b;
+                    Assert.NotEqual(-1, nType);
+                    do { b = ns.ReadByte(); nLen |= (b & 0x7F) << nShift; nShift += 7; } while (b > 0x7F);
+                    byte[] aBody = new byte[nLen];
+                    for (int n = 0; n < nLen; )
+                        n += ns.Read(aBody, n, nLen - n);
+                    if (nType == 0x10)
+                        ns.Write(new byte[] { 0x20, 2, 0, 0 }, 0, 4);
+                    else if (nType == 0xC0)
+                        ns.Write(new byte[] { 0xD0, 0 }, 0, 2);
+                    else if (nType == 0x82)
+                        nSubscribes++;
+                }
+                Assert.Equal(2, nSubscribes);
+                Assert.True(c.IsConnected);
+            }
+            listener.Stop();
         }
 
         [Fact]

@@ -157,6 +157,12 @@ namespace Vallator.QUANOMEX.OWLSrv.Tests
                 Assert.Contains("\nSubject: Test subject", sMail);
                 Assert.Contains("\nFrom: \"Monitor\" <monitor@example.com>", sMail);
 
+                // Without a user name the sender is the From address.
+                SmtpProperties smtpNoUser = new SmtpProperties { Address = "127.0.0.1", Port = _fx.SmtpPort, User = "", From = "desk@example.com", FromName = "Desk" };
+                c.Srv.WSendEmail(smtpNoUser, "desk@example.com", "No user", "No user body", out sError, out bOK);
+                Assert.True(bOK, sError);
+                ServiceRunner.WaitUntil(() => _fx.MailsTo("desk@example.com").Any(m => m.Contains("\nFrom: \"Desk\" <desk@example.com>")), 60, "mail without a user");
+
                 smtp.Port = ServiceRunner.FreePort();
                 c.Srv.WSendEmail(smtp, "operator@example.com", "Lost", "Lost body", out sError, out bOK);
                 Assert.False(bOK);

@@ -90,11 +90,17 @@ namespace Vallator.QUANOMEX.OWLSrv.WCF
             return _bRunning;
         }
 
+        private KeyValuePair<string, ISrvWCFCallBack>[] RegisteredCallBacks()
+        {
+            lock (_dicCBRegistered)
+                return _dicCBRegistered.ToArray();
+        }
+
         internal void CallBackNewEvent(Event evt)
         {
             List<string> arrDel = new List<string>();
 
-            foreach (var item in _dicCBRegistered)
+            foreach (var item in RegisteredCallBacks())
             {
                 try
                 {
@@ -107,15 +113,16 @@ namespace Vallator.QUANOMEX.OWLSrv.WCF
                 }
             }
 
-            foreach (var i in arrDel)
-                _dicCBRegistered.Remove(i);
+            lock (_dicCBRegistered)
+                foreach (var i in arrDel)
+                    _dicCBRegistered.Remove(i);
         }
 
         internal void CallBackDeviceInfo(DeviceExt dev, bool bParam)
         {
             List<string> arrDel = new List<string>();
 
-            foreach (var item in _dicCBRegistered)
+            foreach (var item in RegisteredCallBacks())
             {
                 try
                 {
@@ -128,15 +135,16 @@ namespace Vallator.QUANOMEX.OWLSrv.WCF
                 }
             }
 
-            foreach (var i in arrDel)
-                _dicCBRegistered.Remove(i);
+            lock (_dicCBRegistered)
+                foreach (var i in arrDel)
+                    _dicCBRegistered.Remove(i);
         }
 
         internal void CallBackResetPanel(Panel sc)
         {
             List<string> arrDel = new List<string>();
 
-            foreach (var item in _dicCBRegistered)
+            foreach (var item in RegisteredCallBacks())
             {
                 try
                 {
@@ -149,21 +157,25 @@ namespace Vallator.QUANOMEX.OWLSrv.WCF
                 }
             }
 
-            foreach (var i in arrDel)
-                _dicCBRegistered.Remove(i);
+            lock (_dicCBRegistered)
+                foreach (var i in arrDel)
+                    _dicCBRegistered.Remove(i);
         }
 
         #region --- ISrvWCF implementation ---
 
         public CommunicationResult WSubscribeCallBacks(string guid)
         {
-            _dicCBRegistered[guid] = OperationContext.Current.GetCallbackChannel<ISrvWCFCallBack>();
+            ISrvWCFCallBack callBack = OperationContext.Current.GetCallbackChannel<ISrvWCFCallBack>();
+            lock (_dicCBRegistered)
+                _dicCBRegistered[guid] = callBack;
             return CommunicationResult.Ok;
         }
 
         public CommunicationResult WUnsubscribeCallBacks(string guid)
         {
-            _dicCBRegistered.Remove(guid);
+            lock (_dicCBRegistered)
+                _dicCBRegistered.Remove(guid);
             return CommunicationResult.Ok;
         }
 
@@ -205,6 +217,8 @@ namespace Vallator.QUANOMEX.OWLSrv.WCF
                 string sFileName = sPath;
                 if (sPath.StartsWith("Maps\\") || sPath.StartsWith("Backup\\"))
                     sFileName = _srvCore._sBasePath + "\\" + sPath;
+                if (!SrvCore.IsPathInFolder(_srvCore._sBasePath, sFileName))
+                    throw new UnauthorizedAccessException("Path outside the service folder " + sPath);
                 file = File.OpenRead(sFileName);
             }
             catch (Exception ex)
@@ -238,11 +252,12 @@ namespace Vallator.QUANOMEX.OWLSrv.WCF
                     sFileName = _srvCore._sBasePath + "\\" + _sNextPutFileName;
                 }
 
+                if (!SrvCore.IsPathInFolder(_srvCore._sBasePath, sFileName))
+                    throw new UnauthorizedAccessException("Path outside the service folder " + _sNextPutFileName);
                 System.IO.Directory.CreateDirectory(Path.GetDirectoryName(sFileName));
 
-                FileStream outputStream = File.Create(sFileName);
-                ft.CopyTo(outputStream);
-                outputStream.Close();
+                using (FileStream outputStream = File.Create(sFileName))
+                    ft.CopyTo(outputStream);
             }
             catch (Exception ex)
             {
@@ -582,10 +597,10 @@ namespace Vallator.QUANOMEX.OWLSrv.WCF
             list = new List<string>();
             try
             {
-                var searcher = new System.Management.ManagementObjectSearcher
-                    ("root\\WMI", "SELECT * FROM MSSerial_PortName");
-
-                foreach (System.Management.ManagementObject queryObj in searcher.Get())
+                using (var searcher = new System.Management.ManagementObjectSearcher
+                    ("root\\WMI", "SELECT * FROM MSSerial_PortName"))
+                using (var queryObjs = searcher.Get())
+                foreach (System.Management.ManagementObject queryObj in queryObjs)
                 {
                     list.Add(queryObj["PortName"].ToString());
                 }

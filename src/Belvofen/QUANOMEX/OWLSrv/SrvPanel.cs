@@ -189,7 +189,8 @@ namespace Belvofen.QUANOMEX.OWLSrv
         internal void UnloadSystem(QUANOMEXSystem system)        // Destroys the system manager
         {
             QUANOMEXSystemMan man = null;
-            if (!_dicSystem.TryGetValue(system.Id, out man)) return;
+            lock (_dicSystem)
+                if (!_dicSystem.TryGetValue(system.Id, out man)) return;
 
             // Stop all the worker threads (if a System Column scan is going on inside)
             lock (_dicScanning)
@@ -199,6 +200,13 @@ namespace Belvofen.QUANOMEX.OWLSrv
                 {
                     _dicScanning[man.SystemId] = false;
                 }
+            }
+            // Wait for the scan thread to end before its manager is disposed
+            while (true)
+            {
+                lock (_dicScanning)
+                    if (!_dicScanning.ContainsKey(man.SystemId)) break;
+                Thread.Sleep(5);
             }
 
             // Unload the System (and all its panels)
@@ -213,7 +221,9 @@ namespace Belvofen.QUANOMEX.OWLSrv
             Trace.TraceInformation("SrvPanel.UnloadSystem: {0} - {1}", system.SystemNumber, system.Description);
 
             // Check if some Connection object can be closed
-            List<string> listRefIP = _dicSystem.Values.Select(s => s.ConnectionInfo).ToList();
+            List<string> listRefIP;
+            lock (_dicSystem)
+                listRefIP = _dicSystem.Values.Select(s => s.ConnectionInfo).ToList();
             List<string> listClosing = new List<string>();
             lock (_dicSystemConn)
             {
@@ -732,8 +742,10 @@ namespace Belvofen.QUANOMEX.OWLSrv
                             return;
                         }
                     }
-                    // Only the first enable and the last disable reach the panel manager.
-                    man.PanelDisplayUpdate = bEnable;
+                    // Only the first enable and the last disable of the system's panels reach
+                    // the panel manager.
+                    if (bEnable || !man.GetAllPanels().Any(p => p.PanelId != nPanelId && _dicPanelDisplayUpdateCount.ContainsKey(p.PanelId)))
+                        man.PanelDisplayUpdate = bEnable;
 
                     if(bEnable)
                         _dicPanelDisplayUpdateCount[nPanelId] = 1;
@@ -949,7 +961,7 @@ namespace Belvofen.QUANOMEX.OWLSrv
                                     dev.Device.Address = data.Address;
                                     dev.Device.DevType = (DeviceType)data.DevType;
                                     dev.Device.Loop = data.Loop;
-                                    dev.Device.RefPanel = nPanelId;
+                                    dev.Device.RefPanel = panel.PanelId;
                                     dev.Device.RefZone = data.ZoneId;
                                     dev.Device.Status = man.IsConnected ? (DeviceStatus)data.DevStatus : DeviceStatus.NoConnection;
                                     dev.AnalogValue = data.LastAV;
