@@ -1255,8 +1255,9 @@ namespace Vallator.QUANOMEX.OWLSrv
                 _srvCore.NewEvent(evt);
                 return true;
             }
-            catch
+            catch (Exception e)
             {
+                Trace.TraceError("SrvPanel.GenerateEvent: Exception " + e.Message);
                 return false;
             }
         }

@@ -34,7 +34,7 @@ namespace Vallator.QUANOMEX.OWLSrv.Tests
             }
             File.WriteAllText(Path.Combine(Dir, "Settings.xml"),
                 "<?xml version=\"1.0\"?>\n<SrvSettings><DebugToFile>true</DebugToFile><DebugFile>" + Dir + "/debug.log</DebugFile><Port>" + Port
-                + "</Port><Language>en</Language><PoolingDeviceAV>500</PoolingDeviceAV><PoolingPanelStatus>1000</PoolingPanelStatus><PoolingDeviceStatus>120</PoolingDeviceStatus><MQTT>"
+                + "</Port><Language>en</Language><PoolingDeviceAV>50</PoolingDeviceAV><PoolingPanelStatus>1000</PoolingPanelStatus><PoolingDeviceStatus>120</PoolingDeviceStatus><MQTT>"
                 + (bMQTT ? "true" : "false") + "</MQTT></SrvSettings>\n");
         }
 

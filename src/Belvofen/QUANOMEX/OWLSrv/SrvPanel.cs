@@ -1335,8 +1335,9 @@ namespace Belvofen.QUANOMEX.OWLSrv
                 _srvCore.NewEvent(ev);
                 return true;
             }
-            catch
+            catch (Exception e)
             {
+                Trace.TraceError("SrvPanel.GenerateEvent: Exception " + e.Message);
                 return false;
             }
         }
