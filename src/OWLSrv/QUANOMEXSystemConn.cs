@@ -69,7 +69,7 @@ namespace Vallator.QUANOMEX.OWLSrv
         private List<byte[]> _lReceivedData = new List<byte[]>();
 
         /// <summary>
-        /// This is set by the worker while it runs. Stop spins on it.
+        /// This is set from the start of a worker until it ends. Stop spins on it.
         /// </summary>
         private bool _bThreadCommRunning = false;
         /// <summary>
@@ -106,10 +106,13 @@ namespace Vallator.QUANOMEX.OWLSrv
             try
             {
                 Thread thread = new Thread(new ThreadStart(CommunicationsWorkThread));
+                // Set before the start, so a Stop right after this waits for the new worker.
+                _bThreadCommRunning = true;
                 thread.Start();
             }
             catch (Exception ex)
             {
+                _bThreadCommRunning = false;
                 Trace.WriteLine("QUANOMEXSystemConn.StartTcpIp - Exception: " + ex.Message);
                 return false;
             }
@@ -135,10 +138,13 @@ namespace Vallator.QUANOMEX.OWLSrv
                 _serialPort.DataReceived += SerialPort_DataReceived;
 
                 Thread thread = new Thread(new ThreadStart(CommunicationsWorkThread));
+                // Set before the start, so a Stop right after this waits for the new worker.
+                _bThreadCommRunning = true;
                 thread.Start();
             }
             catch (Exception ex)
             {
+                _bThreadCommRunning = false;
                 Trace.WriteLine("QUANOMEXSystemConn.StartSerial - Exception: " + ex.Message);
                 return false;
             }

@@ -664,8 +664,13 @@ namespace Vallator.QUANOMEX.OWLSrv
                         // the thread.
                         if (_dicRealTimeInfo.TryGetValue(dev.Id, out bRun))
                         {
+                            // Removing the entry tells DeviceRealTimeInfo that the thread has
+                            // finished. A start that came before this has set the flag back.
                             if (!bRun)
+                            {
+                                _dicRealTimeInfo.Remove(dev.Id);
                                 break;
+                            }
                         }
                     }
                 }
@@ -681,9 +686,6 @@ namespace Vallator.QUANOMEX.OWLSrv
                 if (conn.GetDeviceInfo(dev.RefPanel, dev.Loop, dev.Address, ref devExt.AnalogValue, ref bIsolated, ref devType, ref nAnalogValue))
                     _srvCore._srvWCF.CallBackDeviceInfo(devExt, false);
             }
-            // Removing the entry tells DeviceRealTimeInfo that the thread has finished.
-            lock (_dicRealTimeInfo)
-                _dicRealTimeInfo.Remove(dev.Id);
             Trace.TraceInformation("SrvPanel.DeviceRealTimeInfo: {0} - Loop {1} - Address {2} - Stopped.", dev.Id, dev.Loop, dev.Address);
         }
 
@@ -705,6 +707,12 @@ namespace Vallator.QUANOMEX.OWLSrv
                     }
                     // This runs only when there is no positive count.
                     _dicRealTimeCount.Add(dev.Id, 1);
+                    // A thread told to stop that has not ended yet takes the request back.
+                    if (_dicRealTimeInfo.ContainsKey(dev.Id))
+                    {
+                        _dicRealTimeInfo[dev.Id] = true;
+                        return true;
+                    }
                     _dicRealTimeInfo.Add(dev.Id, true);
                 }
                 else

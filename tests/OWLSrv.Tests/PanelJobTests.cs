@@ -331,6 +331,20 @@ namespace Vallator.QUANOMEX.OWLSrv.Tests
         }
 
         [Fact]
+        public void FactoryResetDuringAScanEndsItAndEmptiesTheConfiguration()
+        {
+            using (Fixture f = new Fixture())
+            {
+                f.Client.Srv.WPanelScanStart(f.Panel, 1, U, out bool bOK);
+                Assert.True(bOK);
+                ServiceRunner.WaitUntil(() => { lock (f.Client.DeviceInfos) return f.Client.DeviceInfos.Count >= 3; }, 60, "scan running");
+                Assert.Equal(CommunicationResult.Ok, f.Client.Srv.WFactoryResetSystem(U));
+                f.Client.Srv.WQuerySystem("", out List<QUANOMEXSystem> list);
+                Assert.Empty(list);
+            }
+        }
+
+        [Fact]
         public void DeviceRealTimeInfoSendsTheAnalogValueUntilStopped()
         {
             ClearInfos();
@@ -351,6 +365,24 @@ namespace Vallator.QUANOMEX.OWLSrv.Tests
             Assert.True(bOff);
             Thread.Sleep(500);
             int nCount = Infos().Count;
+            Thread.Sleep(1500);
+            Assert.Equal(nCount, Infos().Count);
+
+            // A start from another client while the last stop still waits for the thread to end.
+            Srv.WDeviceRealTimeInfo(F.Dev5, true, U, out bOn);
+            Wait(() => Infos().Count > nCount, "values again");
+            using (Client c2 = F.Runner.Connect())
+            {
+                var stop = System.Threading.Tasks.Task.Run(() => { Srv.WDeviceRealTimeInfo(F.Dev5, false, U, out bool b); return b; });
+                Thread.Sleep(50);
+                Assert.Equal(CommunicationResult.Ok, c2.Srv.WDeviceRealTimeInfo(F.Dev5, true, U, out bOn));
+                Assert.True(bOn && stop.Result);
+                nCount = Infos().Count;
+                Wait(() => Infos().Count > nCount, "values after the second start");
+                c2.Srv.WDeviceRealTimeInfo(F.Dev5, false, U, out bOff);
+            }
+            Thread.Sleep(500);
+            nCount = Infos().Count;
             Thread.Sleep(1500);
             Assert.Equal(nCount, Infos().Count);
         }

@@ -605,14 +605,20 @@ namespace Belvofen.QUANOMEX.OWLSrv
             while (true)
             {
                 // Check if a stop command has been given (manage it 10 times faster than device scanning rate)
-                for (int i = 0; i < (_srvCore._settings.PoolingDeviceAV / 100) && bStop; i++ )
+                for (int i = 0; i < Math.Max(1, _srvCore._settings.PoolingDeviceAV / 100) && bStop; i++ )
                 {
                     Thread.Sleep(100);
                     lock (_dicRealTimeInfo)
                     {
                         if (_dicRealTimeInfo.TryGetValue(dev.Id, out bStop))
                         {
-                            if (!bStop) break;
+                            // Removing the entry is what the stopping caller in DeviceRealTimeInfo
+                            // waits for. A start that came before this has set the flag back.
+                            if (!bStop)
+                            {
+                                _dicRealTimeInfo.Remove(dev.Id);
+                                break;
+                            }
                         }
                     }
                 }
@@ -628,11 +634,6 @@ namespace Belvofen.QUANOMEX.OWLSrv
                 {
                     _srvCore._srvWCF.CallBackDeviceInfo(devx, false);
                 }
-            }
-            lock (_dicRealTimeInfo) // System disabled device
-            {
-                // Removing the entry is what the stopping caller in DeviceRealTimeInfo waits for.
-                _dicRealTimeInfo.Remove(dev.Id);
             }
             Trace.TraceInformation("SrvPanel.DeviceRealTimeInfo: {0} - Loop {1} - Address {2} - Stopped.", dev.Id, dev.Loop, dev.Address);
         }
@@ -662,6 +663,12 @@ namespace Belvofen.QUANOMEX.OWLSrv
                         // This is the first start for this device. A count entry and a running
                         // flag are created, and the worker thread is started below.
                         _dicRealTimeCount.Add(dev.Id, 1);
+                        // A worker told to stop that has not ended yet takes the request back.
+                        if (_dicRealTimeInfo.ContainsKey(dev.Id))
+                        {
+                            _dicRealTimeInfo[dev.Id] = true;
+                            return true;
+                        }
                         _dicRealTimeInfo.Add(dev.Id, true);
                     }
                 }
